@@ -1,0 +1,33 @@
+using JalbeRel.DAL.Interfaces;
+using NsqSharp;
+using System.Collections.Concurrent;
+using System.Text;
+
+namespace JalbeRel.Tests;
+
+/// <summary>Records the processor calls that the handler makes.</summary>
+public class RecordingProcessor : IFaceDetectionProcessor
+{
+    public ConcurrentQueue<string> Calls { get; } = new();
+
+    public Task RecogniseFacesFromGroupPhotoByBatchId(int batchId)
+    {
+        Calls.Enqueue($"batch {batchId}");
+        return Task.CompletedTask;
+    }
+
+    public Task RecognizeAndMapUserPhotos(List<int> userPhotoIds, int userId)
+    {
+        Calls.Enqueue($"user {userId} [{string.Join(",", userPhotoIds)}]");
+        return Task.CompletedTask;
+    }
+}
+
+public class FakeMessage(string body) : IMessage
+{
+    public byte[] Body { get; } = Encoding.UTF8.GetBytes(body);
+
+    public int Finished { get; private set; }
+
+    public void Finish() => Finished++;
+}
