@@ -31,3 +31,21 @@ public class FakeMessage(string body) : IMessage
 
     public void Finish() => Finished++;
 }
+
+public static class Wait
+{
+    public static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public static async Task Until(Func<bool> condition)
+    {
+        for (var waited = System.Diagnostics.Stopwatch.StartNew(); !condition(); await Task.Delay(50))
+            Assert.True(waited.Elapsed < TimeSpan.FromSeconds(20), "timed out");
+    }
+}
