@@ -143,9 +143,7 @@ namespace JalbeRel.DAL
                     BatchStatus = BatchStatus.Accepted,
                     UserId = telmevoUserId
                 });
-                // This record stores the face image reference as it came back from recognition,
-                // while the existing-participant path stores the URL from GetImageAsync.
-                nonParticipants.Add(CreateBatchFaceRecognition(batchId, batchDetails.ModifiedBy, insertedParticipantId, recognizedUser.Image, true));
+                nonParticipants.Add(CreateBatchFaceRecognition(batchId, batchDetails.ModifiedBy, insertedParticipantId, croppedImageUrl, true));
             }
         }
 
