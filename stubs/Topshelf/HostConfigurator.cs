@@ -1,4 +1,4 @@
-// Stand-in for Topshelf's host configurator (see HostFactory.cs): keeps the service's names and
+// Stand-in for Topshelf's host configurator (see HostFactory.cs): keeps the service's name and
 // runs it in the console.
 using System.Runtime.InteropServices;
 
