@@ -80,7 +80,7 @@ public class FaceDetectionHandler(ILogger<FaceDetectionHandler> logger,
                             {
                                 _logger.LogInformation($"Processing Batch Group Photo Recognition BatchId: {batchId}");
                                 // Wait blocks this consumer thread until processing ends, and
-                                // failures surface as an AggregateException caught below.
+                                // failures surface as an AggregateException rethrown below.
                                 _processor.RecogniseFacesFromGroupPhotoByBatchId(batchId).Wait();
                             }
                             else
@@ -127,11 +127,12 @@ public class FaceDetectionHandler(ILogger<FaceDetectionHandler> logger,
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error processing event.");
+                // A processor failure leaves the message unfinished, so the consumer requeues it.
+                if (ex is AggregateException) throw;
             }
         }
 
-        // Reached on every path that does not return early, acknowledging the message whatever the
-        // outcome.
+        // Reached on every path that does not return early or rethrow, acknowledging the message.
         message.Finish();
     }
 

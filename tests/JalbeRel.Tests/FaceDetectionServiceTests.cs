@@ -9,12 +9,12 @@ namespace JalbeRel.Tests;
 public class FaceDetectionServiceTests
 {
     [Fact]
-    public async Task PublishedEventIsProcessedOnceAndFinished()
+    public async Task PublishedEventIsFinishedOnceProcessedAndRequeuedWhenProcessingFails()
     {
         int lookupPort = Wait.FreePort(), httpPort = Wait.FreePort(), tcpPort = Wait.FreePort();
         await using var nsqd = Nsqd.NsqdServer.Create(lookupPort, httpPort, tcpPort);
         await nsqd.StartAsync();
-        var processor = new RecordingProcessor();
+        var processor = new RecordingProcessor { FailuresLeft = 1 };
         using var host = Host.CreateDefaultBuilder()
             .ConfigureAppConfiguration(config => config.AddInMemoryCollection(new Dictionary<string, string?>
             {
@@ -34,15 +34,15 @@ public class FaceDetectionServiceTests
 
         service.Start();
         await Publish(41);
-        await Wait.Until(() => processor.Calls.Count == 1);
+        await Wait.Until(() => processor.Calls.Count == 2);
         service.Stop();
 
         // A message left unfinished would be delivered again, before the next one, after a restart.
         service.Start();
         await Publish(42);
-        await Wait.Until(() => processor.Calls.Count >= 2);
+        await Wait.Until(() => processor.Calls.Count >= 3);
         service.Stop();
-        Assert.Equal(["batch 41", "batch 42"], processor.Calls);
+        Assert.Equal(["batch 41", "batch 41", "batch 42"], processor.Calls);
         await nsqd.StopAsync();
     }
 }

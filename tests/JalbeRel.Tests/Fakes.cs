@@ -10,10 +10,13 @@ public class RecordingProcessor : IFaceDetectionProcessor
 {
     public ConcurrentQueue<string> Calls { get; } = new();
 
+    /// <summary>How many of the next calls fail, as a database outage would.</summary>
+    public int FailuresLeft { get; set; }
+
     public Task RecogniseFacesFromGroupPhotoByBatchId(int batchId)
     {
         Calls.Enqueue($"batch {batchId}");
-        return Task.CompletedTask;
+        return FailuresLeft-- > 0 ? Task.FromException(new TimeoutException("outage")) : Task.CompletedTask;
     }
 
     public Task RecognizeAndMapUserPhotos(List<int> userPhotoIds, int userId)
