@@ -54,11 +54,11 @@ namespace JalbeRel.DAL
                 return;
             }
             _logger.LogInformation($"Fetching full path of group photo");
-            string groupPhotoPath = Path.Combine(_imageBaseFolder, courseBatch.GroupPhotoPath); // ✅ Use the group photo
+            string groupPhotoPath = Path.Combine(_imageBaseFolder, courseBatch.GroupPhotoPath);
 
             // Call face recognition API
             _logger.LogInformation($"Recognizing faces from group photo");
-            string recognizedUsersJson = await _faceHelper.RecognizeFacesAsync(groupPhotoPath); // ✅ Recognize faces from group photo
+            string recognizedUsersJson = await _faceHelper.RecognizeFacesAsync(groupPhotoPath);
             // An empty or null response becomes an empty result, so the count check below returns
             // early instead of failing.
             var recognizedUsers = string.IsNullOrWhiteSpace(recognizedUsersJson) ? new RecognizeUsersDBO() : JsonConvert.DeserializeObject<RecognizeUsersDBO>(recognizedUsersJson) ?? new RecognizeUsersDBO();
@@ -200,7 +200,7 @@ namespace JalbeRel.DAL
             AttendanceRepo attendanceRepo = new(_connectionString);
             int facemateUserId = 0;
 
-            // Process each photo only once (Separate storage from recognition)
+            // Process each photo only once
             foreach (var userPhoto in userPhotos)
             {
                 _logger.LogInformation($"Fetching the path of the user's image (UserId: {userId})");
