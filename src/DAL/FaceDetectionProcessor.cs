@@ -84,10 +84,10 @@ namespace JalbeRel.DAL
             foreach (var unrecognizedFace in recognizedUsers.UnidentifiedUsers)
             {
                 _logger.LogInformation($"Process unrecognized photos");
-                string cropedUrl = await _faceHelper.GetImageAsync(unrecognizedFace);
+                string croppedImagePath = await _faceHelper.GetImageAsync(unrecognizedFace);
                 // Unrecognized faces have no participant, so BatchParticipantId stays null and
                 // IsRecognized is false.
-                unrecognizedFaces.Add(CreateBatchFaceRecognition(batchId, courseBatch.ModifiedBy, null, cropedUrl, false));
+                unrecognizedFaces.Add(CreateBatchFaceRecognition(batchId, courseBatch.ModifiedBy, null, croppedImagePath, false));
             }
 
             // Bulk insert all the recognized photos in a batch
@@ -125,12 +125,12 @@ namespace JalbeRel.DAL
                 return;
 
             _logger.LogInformation("Download the cropped image");
-            string croppedImageUrl = await _faceHelper.GetImageAsync(recognizedUser.Image);
+            string croppedImagePath = await _faceHelper.GetImageAsync(recognizedUser.Image);
 
             // Check if user is already a participant in the batch
             if (courseRepo.IsUserParticipantInBatch(batchId, telmevoUserId.Value, out int batchParticipantId))
             {
-                participants.Add(CreateBatchFaceRecognition(batchId, batchDetails.ModifiedBy, batchParticipantId, croppedImageUrl, true));
+                participants.Add(CreateBatchFaceRecognition(batchId, batchDetails.ModifiedBy, batchParticipantId, croppedImagePath, true));
             }
             else
             {
@@ -143,7 +143,7 @@ namespace JalbeRel.DAL
                     BatchStatus = BatchStatus.Accepted,
                     UserId = telmevoUserId
                 });
-                nonParticipants.Add(CreateBatchFaceRecognition(batchId, batchDetails.ModifiedBy, insertedParticipantId, croppedImageUrl, true));
+                nonParticipants.Add(CreateBatchFaceRecognition(batchId, batchDetails.ModifiedBy, insertedParticipantId, croppedImagePath, true));
             }
         }
 
